@@ -57,7 +57,7 @@ public static class Branding {
 	/// Pairs of executable path relative to the install folder and a display name; Client64Exe
 	/// supplies the fourth entry's path.
 	/// </summary>
-	public static readonly (string Exe, string Name)[] Clients = {
+	public static readonly (string File, string Key)[] Clients = {
 		("", "Client32"),
 		("Metin2Release_D3D8.exe", "ClientD3D8"),
 		("Metin2Release_D3D9.exe", "ClientD3D9"),

@@ -47,8 +47,8 @@ public sealed partial class MainViewModel
                 // The speed part is left off until a first sample exists.
                 DetailText = $"{Mb(p.Done)} / {Mb(p.Total)}" + (speed > 0 ? $" · {Mb((long)speed)}/s" : "");
                 break;
-            case UpdateStage.Verifying:
-            case UpdateStage.Swapping:
+            case UpdateStage.Finishing:
+            case UpdateStage.Done:
                 StatusText = L["Finishing"];
                 Progress = 100;
                 DetailText = "";

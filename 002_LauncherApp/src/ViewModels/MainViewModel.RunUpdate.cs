@@ -33,7 +33,7 @@ public sealed partial class MainViewModel
             // do not.
             updateWaiting = latest.Serial > installed.LastSerial;
         }
-        catch (UpdateException ex) when (ex.Error == UpdateError.BadResponse)
+        catch (UpdateException ex) when (ex.Error == UpdateError.BadManifest)
         {
             // A malformed release answer is shown as a manifest error and blocks Play, unlike
             // other failures.
@@ -60,6 +60,108 @@ public sealed partial class MainViewModel
         ProgressVisible = false;
         // Play stays enabled in every branch that reaches here, including a failed release check.
         CanPlay = true;
+    }
+
+    /// <summary>
+    /// The update pass: a running client gets the game-running screen; otherwise the folder is
+    /// brought in line with the release, a launcher update swaps the launcher and restarts it, and
+    /// each failure shows its text.
+    /// </summary>
+    private async Task RunUpdateAsync(bool repair)
+    {
+        if (Busy) return;
+        Busy = true;
+        cts = new CancellationTokenSource();
+        var ct = cts.Token;
+        HasError = false;
+        ShowRetry = false;
+        CanPlay = false;
+        DetailText = "";
+        Progress = 0;
+        ProgressVisible = true;
+        StatusText = L["Connecting"];
+        try
+        {
+            state = services.LoadState();
+            if (state.GameExe.Length > 0 && services.IsGameRunning(state.GameExe))
+            {
+                await GameRunningAsync(repair, ct);
+                return;
+            }
+            lock (progressLock) latest = new(UpdateStage.Connecting, 0, 0);
+            speed = 0;
+            speedBaseBytes = 0;
+            speedClock.Restart();
+            progressTimer.Start();
+            UpdateResult result;
+            try
+            {
+                result = await services.UpdateAsync(repair, new SyncProgressOf(p => { lock (progressLock) latest = p; }), ct);
+            }
+            finally
+            {
+                progressTimer.Stop();
+            }
+            if (result.LauncherUpdate is { } launcher)
+            {
+                StatusText = L["SelfUpdate"];
+                long done = 0;
+                await services.ApplySelfUpdateAsync(launcher, new SyncProgressOfLong(n =>
+                {
+                    lock (progressLock) latest = new(UpdateStage.Downloading, done += n, launcher.Size);
+                }), ct);
+                try
+                {
+                    services.RestartLauncher();
+                    exit();
+                }
+                catch (Exception ex)
+                {
+                    Trace.WriteLine("restart failed: " + ex.Message);
+                    Fail(L["RestartManually"], playable: false);
+                }
+                return;
+            }
+            state = services.LoadState();
+            if (state.GameExe.Length > 0 || services.IsMac) gameExe = state.GameExe;
+            bool changed = result.Downloaded > 0 || result.Removed > 0;
+            // Sent here by the game as out of date while nothing newer is published yet.
+            StatusText = changed ? L["Ready"] : StartedByGame ? L["ServerAhead"] : L["UpToDate"];
+            DetailText = "";
+            Progress = 100;
+            ProgressVisible = false;
+            VersionText = L["Version"] + " " + result.Manifest.Version;
+            CanPlay = true;
+            EnsureShortcut();
+        }
+        catch (UpdateException ex)
+        {
+            Trace.WriteLine($"update failed: {ex.Error}: {ex.Message}");
+            bool playable = ex.Error == UpdateError.Offline && state.InstalledComplete && services.GameFileExists(gameExe);
+            Fail(L[ex.Error switch
+            {
+                UpdateError.Offline => playable ? "ErrOfflinePlayable" : "ErrOffline",
+                UpdateError.BadManifest => "ErrBadManifest",
+                UpdateError.Download => "ErrDownload",
+                UpdateError.FileInUse => "ErrFileInUse",
+                UpdateError.AccessDenied => "ErrAccess",
+                UpdateError.LocalIo => "ErrLocalIo",
+                _ => "ErrUnknown",
+            }], playable);
+        }
+        catch (OperationCanceledException)
+        {
+            Trace.WriteLine("update cancelled");
+        }
+        catch (Exception ex)
+        {
+            Trace.WriteLine("update failed: " + ex);
+            Fail(L["ErrUnknown"], playable: false);
+        }
+        finally
+        {
+            Busy = false;
+        }
     }
 
     /// <summary>Progress that reports on the calling thread instead of posting to a captured context.</summary>
