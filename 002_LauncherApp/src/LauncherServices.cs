@@ -97,7 +97,10 @@ public sealed class LauncherServices : ILauncherServices {
 		string? mirror = Environment.GetEnvironmentVariable("M2_LAUNCHER_MIRROR");
 		var mirrors = (mirror is { Length: >0 } ? new[] { mirror } : Branding.Mirrors)
 			.Select(u => new Uri(u.EndsWith('/') ? u : u + "/")).ToList();
-		var keys = Branding.PublicKeys.Select(Convert.FromBase64String).ToList();
+		// M2_LAUNCHER_KEYS replaces the release keys with its comma-separated Base64 entries.
+		string? keyList = Environment.GetEnvironmentVariable("M2_LAUNCHER_KEYS");
+		var keys = (keyList is { Length: >0 } ? keyList.Split(',') : Branding.PublicKeys)
+			.Select(Convert.FromBase64String).ToList();
 		client = new UpdateClient(http, mirrors, keys, Branding.Product);
 		updater = new Updater(client, Root, IsMac);
 		updateReports = new ReportQueue(Root, "updates", 20);
@@ -271,6 +274,9 @@ public sealed class LauncherServices : ILauncherServices {
 		} catch (Exception e) when (e is IOException or UnauthorizedAccessException) {
 			Trace.WriteLine("locale.cfg not updated: " + e.Message);
 		}
+		// Off Windows a downloaded client carries no execute bit, and the shell would not run it.
+		if (!OperatingSystem.IsWindows())
+			File.SetUnixFileMode(full, File.GetUnixFileMode(full) | UnixFileMode.UserExecute);
 		Process.Start(new ProcessStartInfo(full) { UseShellExecute = true, WorkingDirectory = Root });
 	}
 

@@ -32,17 +32,21 @@ public static class Branding {
 	public const string DefaultGameExe = "norvitecmt2.exe";
 	public const string Client64Exe = "x64/Metin2Release_x64.exe";
 
+	/// <summary>The portal the feed and reports go to; M2_LAUNCHER_PORTAL replaces it.</summary>
+	static readonly string Portal = Environment.GetEnvironmentVariable("M2_LAUNCHER_PORTAL") is { Length: >0 } portal
+		? portal.TrimEnd('/') + "/" : "https://game-portal.example/";
+
 	/// <summary>The hosted launcher feed.</summary>
-	public const string FeedUrl = "https://game-portal.example/api/launcher.json";
+	public static readonly string FeedUrl = Portal + "api/launcher.json";
 
 	/// <summary>Where crash reports are POSTed. Empty disables the sender.</summary>
-	public const string ErrorReportUrl = "https://game-portal.example/api/hata";
+	public static readonly string ErrorReportUrl = Portal + "api/hata";
 
 	/// <summary>Where the game's performance files are POSTed. Empty disables the sender.</summary>
-	public const string PerfReportUrl = "https://game-portal.example/api/performans";
+	public static readonly string PerfReportUrl = Portal + "api/performans";
 
 	/// <summary>Where update records are POSTed. Empty disables the sender.</summary>
-	public const string UpdateReportUrl = "https://game-portal.example/api/indirme";
+	public static readonly string UpdateReportUrl = Portal + "api/indirme";
 
 	/// <summary>The site links. Every link is opened through
 	/// <see cref="Launcher.Core.LauncherFeed.WebLink"/>.</summary>

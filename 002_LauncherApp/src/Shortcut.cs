@@ -22,7 +22,7 @@ internal partial interface IShellLinkW
     /// </summary>
     [PreserveSig]
     int GetPath(
-        [Out, MarshalUsing(CountElementName = "cchMaxPath")]
+        [MarshalUsing(CountElementName = "cchMaxPath")]
         Span<char> pszFile,
         int cchMaxPath,
         nint pfd,
@@ -42,7 +42,7 @@ internal partial interface IShellLinkW
     void SetShowCmd(int iShowCmd);
 
     void GetIconLocation(
-        [Out, MarshalUsing(CountElementName = "cchIconPath")]
+        [MarshalUsing(CountElementName = "cchIconPath")]
         Span<char> pszIconPath,
         int cchIconPath,
         out int piIcon);
@@ -68,6 +68,16 @@ internal partial interface IPersistFile : IPersist
     void Save(string pszFileName, [MarshalAs(UnmanagedType.Bool)] bool fRemember);
     void SaveCompleted(string pszFileName);
     void GetCurFile(out nint ppszFileName);
+}
+
+/// <summary>
+/// The base of IPersistFile: its one method takes the first slot after IUnknown.
+/// </summary>
+[GeneratedComInterface]
+[Guid("0000010c-0000-0000-C000-000000000046")]
+internal partial interface IPersist
+{
+    void GetClassID(out Guid pClassID);
 }
 
 /// <summary>

@@ -56,7 +56,7 @@ public sealed class SettingsViewModel : ObservableObject
         // 2560×1080 is dropped.
         var resolutions = CommonResolutions
             .Where(r => (r.W <= cap.W && r.H <= cap.H) || (r.W == game.Width && r.H == game.Height))
-            .Append((game.Width, game.Height)) // a current 4K value must not turn to dust on a 1080p screen
+            .Append((W: game.Width, H: game.Height)) // a current 4K value must not turn to dust on a 1080p screen
             .Distinct().OrderBy(r => r.W).ThenBy(r => r.H)
             .Select(r => new Choice<(int W, int H)>((r.W, r.H), $"{r.W} × {r.H}"));
         Resolutions = [.. resolutions];
