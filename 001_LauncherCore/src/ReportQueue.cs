@@ -26,6 +26,7 @@ public sealed class ReportQueueData
 public sealed class ReportQueue(string root, string name, int cap)
 {
     readonly SemaphoreSlim gate = new(1, 1);
+    readonly SemaphoreSlim sending = new(1, 1);
 
     string PathIn => Path.Combine(root, ".launcher", name, "queue.json");
 
@@ -66,13 +67,18 @@ public sealed class ReportQueue(string root, string name, int cap)
     /// 2xx, or a 4xx other than 429, settles a batch; any other answer leaves it queued and stops.</summary>
     public async Task SendAsync(HttpClient http, string url, int batch, TimeSpan perRequest, CancellationToken ct)
     {
-        await gate.WaitAsync(ct).ConfigureAwait(false);
+        // One sender at a time; gate is held only while the file is read or written, so Enqueue
+        // never waits for a request.
+        await sending.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var d = Load();
-            while (d.Items.Count > 0)
+            while (true)
             {
-                var items = d.Items.Take(batch).ToList();
+                List<byte[]> items;
+                gate.Wait();
+                try { items = Load().Items.Take(batch).ToList(); }
+                finally { gate.Release(); }
+                if (items.Count == 0) return;
                 using var body = new MemoryStream();
                 body.WriteByte((byte)'[');
                 for (int i = 0; i < items.Count; i++)
@@ -89,10 +95,21 @@ public sealed class ReportQueue(string root, string name, int cap)
                 int status = (int)response.StatusCode;
                 bool settled = status >= 400 ? status < 500 && status != 429 : status >= 200 && status < 300;
                 if (!settled) return;
-                d.Items.RemoveRange(0, items.Count);
-                Save(d);
+                gate.Wait();
+                try
+                {
+                    // Enqueue may have added or, past the cap, dropped bodies meanwhile.
+                    var d = Load();
+                    foreach (var item in items)
+                    {
+                        int at = d.Items.FindIndex(x => x.AsSpan().SequenceEqual(item));
+                        if (at >= 0) d.Items.RemoveAt(at);
+                    }
+                    Save(d);
+                }
+                finally { gate.Release(); }
             }
         }
-        finally { gate.Release(); }
+        finally { sending.Release(); }
     }
 }

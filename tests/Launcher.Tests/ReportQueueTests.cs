@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using Launcher.Core;
 using Xunit;
@@ -36,6 +38,26 @@ public sealed class ReportQueueTests : IDisposable
         var bodies = portal.Reports.Select(r => JsonDocument.Parse(r.Body).RootElement[0]).ToList();
         Assert.All(bodies, b => Assert.Equal("offline", b.GetProperty("outcome").GetString()));
         Assert.True(Guid.TryParse(bodies[0].GetProperty("installId").GetString(), out _));
+    }
+
+    [Fact]
+    public async Task Enqueue_ReturnsWhileASendWaitsForAnAnswer()
+    {
+        var queue = new ReportQueue(root, UpdateReports.QueueName, 20);
+        UpdateReports.Enqueue(queue, new UpdateSummary { Outcome = "offline" }, DateTime.UtcNow);
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        using var stop = new CancellationTokenSource();
+        var send = queue.SendAsync(new HttpClient(), $"http://localhost:{((IPEndPoint)silent.LocalEndpoint).Port}/api/indirme",
+            5, TimeSpan.FromMinutes(1), stop.Token);
+        using var connection = await silent.AcceptTcpClientAsync();
+
+        var enqueue = Task.Run(() => UpdateReports.Enqueue(queue, new UpdateSummary { Outcome = "error" }, DateTime.UtcNow));
+        Assert.True(enqueue.Wait(TimeSpan.FromSeconds(5)));
+        Assert.False(send.IsCompleted);
+        stop.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => send);
+        silent.Stop();
     }
 
     [Fact]

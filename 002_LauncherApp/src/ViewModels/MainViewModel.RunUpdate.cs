@@ -88,11 +88,7 @@ public sealed partial class MainViewModel
                 await GameRunningAsync(repair, ct);
                 return;
             }
-            lock (progressLock) latest = new(UpdateStage.Connecting, 0, 0);
-            speed = 0;
-            speedBaseBytes = 0;
-            speedClock.Restart();
-            progressTimer.Start();
+            StartProgress(new(UpdateStage.Connecting, 0, 0));
             UpdateResult result;
             try
             {
@@ -106,10 +102,18 @@ public sealed partial class MainViewModel
             {
                 StatusText = L["SelfUpdate"];
                 long done = 0;
-                await services.ApplySelfUpdateAsync(launcher, new SyncProgressOfLong(n =>
+                StartProgress(new(UpdateStage.Downloading, 0, launcher.Size));
+                try
                 {
-                    lock (progressLock) latest = new(UpdateStage.Downloading, done += n, launcher.Size);
-                }), ct);
+                    await services.ApplySelfUpdateAsync(launcher, new SyncProgressOfLong(n =>
+                    {
+                        lock (progressLock) latest = new(UpdateStage.Downloading, done += n, launcher.Size);
+                    }), ct);
+                }
+                finally
+                {
+                    progressTimer.Stop();
+                }
                 try
                 {
                     services.RestartLauncher();
@@ -162,6 +166,16 @@ public sealed partial class MainViewModel
         {
             Busy = false;
         }
+    }
+
+    /// <summary>Starts the progress timer from <paramref name="first"/> with the speed figures reset.</summary>
+    private void StartProgress(UpdateProgress first)
+    {
+        lock (progressLock) latest = first;
+        speed = 0;
+        speedBaseBytes = 0;
+        speedClock.Restart();
+        progressTimer.Start();
     }
 
     /// <summary>Progress that reports on the calling thread instead of posting to a captured context.</summary>
