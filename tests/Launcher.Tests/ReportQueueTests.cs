@@ -53,7 +53,7 @@ public sealed class ReportQueueTests : IDisposable
         using var connection = await silent.AcceptTcpClientAsync();
 
         var enqueue = Task.Run(() => UpdateReports.Enqueue(queue, new UpdateSummary { Outcome = "error" }, DateTime.UtcNow));
-        Assert.True(enqueue.Wait(TimeSpan.FromSeconds(5)));
+        Assert.Same(enqueue, await Task.WhenAny(enqueue, Task.Delay(TimeSpan.FromSeconds(5))));
         Assert.False(send.IsCompleted);
         stop.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => send);
