@@ -41,7 +41,7 @@ public sealed partial class MainViewModel
                 DetailText = Percent(p) ?? "";
                 break;
             case UpdateStage.Downloading:
-                StatusText = L["Downloading"];
+                StatusText = L[downloadingKey];
                 Progress = p.Total > 0 ? 100.0 * p.Done / p.Total : 0;
                 UpdateSpeed(p.Done);
                 // The speed part is left off until a first sample exists.

@@ -88,7 +88,7 @@ public sealed partial class MainViewModel
                 await GameRunningAsync(repair, ct);
                 return;
             }
-            StartProgress(new(UpdateStage.Connecting, 0, 0));
+            StartProgress(new(UpdateStage.Connecting, 0, 0), "Downloading");
             UpdateResult result;
             try
             {
@@ -102,7 +102,7 @@ public sealed partial class MainViewModel
             {
                 StatusText = L["SelfUpdate"];
                 long done = 0;
-                StartProgress(new(UpdateStage.Downloading, 0, launcher.Size));
+                StartProgress(new(UpdateStage.Downloading, 0, launcher.Size), "SelfUpdate");
                 try
                 {
                     await services.ApplySelfUpdateAsync(launcher, new SyncProgressOfLong(n =>
@@ -168,9 +168,13 @@ public sealed partial class MainViewModel
         }
     }
 
-    /// <summary>Starts the progress timer from <paramref name="first"/> with the speed figures reset.</summary>
-    private void StartProgress(UpdateProgress first)
+    /// <summary>
+    /// Starts the progress timer from <paramref name="first"/> with the speed figures reset;
+    /// downloads show the text under <paramref name="downloadingKey"/>.
+    /// </summary>
+    private void StartProgress(UpdateProgress first, string downloadingKey)
     {
+        this.downloadingKey = downloadingKey;
         lock (progressLock) latest = first;
         speed = 0;
         speedBaseBytes = 0;

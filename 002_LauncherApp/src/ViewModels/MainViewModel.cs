@@ -44,6 +44,8 @@ public sealed partial class MainViewModel : ObservableObject
     /// Last progress report from the download worker; read and written only under progressLock.
     /// </summary>
     private UpdateProgress latest;
+    /// <summary>The Strings key shown while files download: the game's update or the launcher's own.</summary>
+    private string downloadingKey = "Downloading";
     /// <summary>
     /// Byte count and smoothed bytes-per-second from the previous speed sample.
     /// </summary>
