@@ -4,6 +4,7 @@ using System.Text.Json;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Launcher.App;
 using Launcher.App.ViewModels;
 using Launcher.Core;
@@ -36,10 +37,12 @@ public sealed class AppTests
     {
         foreach (var dir in new[] { ".launcher", "logs", "perf", GameSettings.ConfigName })
             if (Directory.Exists(Path.Combine(Root, dir))) Directory.Delete(Path.Combine(Root, dir), true);
-        foreach (var file in new[] { "syserr.txt", "norvitecmt2.exe", GameSettings.ConfigName })
+        foreach (var file in new[] { "syserr.txt", "norvitecmt2.exe", "norvitecmt2", GameSettings.ConfigName })
             File.Delete(Path.Combine(Root, file));
         Portal.Files.Clear();
         Portal.Files["norvitecmt2.exe"] = Encoding.UTF8.GetBytes("game");
+        Portal.GameExe = "norvitecmt2.exe";
+        Portal.Serial = 1;
         Portal.ReportStatus = 204;
         Portal.Reports.Clear();
     }
@@ -76,6 +79,32 @@ public sealed class AppTests
             Assert.True(offline.CanPlay);
         }
         finally { Environment.SetEnvironmentVariable("M2_LAUNCHER_MIRROR", Portal.Mirror.ToString()); }
+    }
+
+    [AvaloniaFact, System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
+    public async Task WithTheClientRunning_ANewerSerialKeepsTheUpdateWaitingText()
+    {
+        // The client here is a copy of sleep under the manifest's game name, run from the game folder.
+        Portal.Files.Clear();
+        Portal.Files["norvitecmt2"] = File.ReadAllBytes("/bin/sleep");
+        Portal.GameExe = "norvitecmt2";
+        await new MainViewModel(new LauncherServices(), () => { }).StartAsync();
+        string client = Path.Combine(Root, "norvitecmt2");
+        File.SetUnixFileMode(client, File.GetUnixFileMode(client) | UnixFileMode.UserExecute);
+        using var running = System.Diagnostics.Process.Start(client, "30");
+        try
+        {
+            Portal.Serial = 2;
+            var vm = new MainViewModel(new LauncherServices(), () => { });
+            await vm.StartAsync();
+            await Task.Delay(400);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal(vm.L["GameRunningUpdate"], vm.StatusText);
+            Assert.True(vm.ShowRetry);
+            Assert.True(vm.CanPlay);
+        }
+        finally { running.Kill(); }
     }
 
     [AvaloniaFact]

@@ -44,6 +44,7 @@ public sealed class TestServer : IDisposable
     public List<string> Remove { get; } = new();
     public byte[]? Launcher { get; set; }
     public long Serial { get; set; } = 1;
+    public string GameExe { get; set; } = "norvitecmt2.exe";
     public bool Corrupt { get; set; }
     public string Feed { get; set; } = "{\"news\":[{\"title\":\"Winter event\",\"url\":\"https://game-portal.example/haberler/1\"}],\"status\":{\"online\":true}}";
     public int ReportStatus { get; set; } = 204;
@@ -95,7 +96,7 @@ public sealed class TestServer : IDisposable
         var manifest = new Manifest
         {
             Format = Manifest.SupportedFormat, Product = Branding.Product, Serial = Serial, Version = "1.0." + Serial,
-            Created = DateTimeOffset.UtcNow, Protocol = 1, GameExe = "norvitecmt2.exe",
+            Created = DateTimeOffset.UtcNow, Protocol = 1, GameExe = GameExe,
             Files = Files.Select(f => Entry(f.Key, f.Value, Once.Contains(f.Key))).ToList(),
             Remove = Remove.ToList(),
             Launcher = Launcher is null ? null : Entry("Launcher", Launcher),

@@ -85,6 +85,8 @@ public sealed partial class MainViewModel : ObservableObject
         // worker never touches them directly.
         progressTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(120), DispatcherPriority.Background,
             (_, _) => ShowProgress());
+        // This constructor starts the timer; it runs only from StartProgress to its Stop.
+        progressTimer.Stop();
         VersionText = state.Version.Length > 0 ? L["Version"] + " " + state.Version : "";
     }
 
