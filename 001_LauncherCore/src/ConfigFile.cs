@@ -10,15 +10,23 @@ namespace Launcher.Core;
 public sealed class ConfigFile
 {
     readonly List<string> lines;
+    readonly Encoding encoding;
 
-    ConfigFile(List<string> lines) => this.lines = lines;
+    ConfigFile(List<string> lines, Encoding? encoding = null)
+        => (this.lines, this.encoding) = (lines, encoding ?? Encoding.Latin1);
 
     /// <summary>
-    /// Latin-1 maps each byte to one char, so bytes the file holds come back unchanged on Save. A
-    /// missing file starts empty.
+    /// Latin-1 maps each byte to one char, so bytes the file holds come back unchanged on Save; a
+    /// file that starts with a byte order mark is read and saved in that mark's encoding, mark
+    /// included. As in Parse, a final line terminator leaves an empty last line. A missing file
+    /// starts empty.
     /// </summary>
     public static ConfigFile Load(string path)
-        => new(File.Exists(path) ? File.ReadAllLines(path, Encoding.Latin1).ToList() : []);
+    {
+        if (!File.Exists(path)) return new([]);
+        using var reader = new StreamReader(path, Encoding.Latin1);
+        return new(reader.ReadToEnd().Split(["\r\n", "\r", "\n"], StringSplitOptions.None).ToList(), reader.CurrentEncoding);
+    }
 
     public static ConfigFile Parse(string text)
         => new(text.Replace("\r\n", "\n").Split('\n').ToList());
@@ -66,7 +74,7 @@ public sealed class ConfigFile
 
     /// <summary>temp + atomic replace, never in place.</summary>
     public void Save(string path)
-        => AtomicFile.WriteAllBytes(path, Encoding.Latin1.GetBytes(ToString()));
+        => AtomicFile.WriteAllBytes(path, [.. encoding.GetPreamble(), .. encoding.GetBytes(ToString())]);
 
     static (string? Key, string? Value) Split(string line)
     {

@@ -277,7 +277,7 @@ public sealed class LauncherServices : ILauncherServices {
 		// Off Windows a downloaded client carries no execute bit, and the shell would not run it.
 		if (!OperatingSystem.IsWindows())
 			File.SetUnixFileMode(full, File.GetUnixFileMode(full) | UnixFileMode.UserExecute);
-		Process.Start(new ProcessStartInfo(full) { UseShellExecute = true, WorkingDirectory = Root });
+		Process.Start(new ProcessStartInfo(full) { UseShellExecute = true, WorkingDirectory = Root })?.Dispose();
 	}
 
 	/// <summary>The Mac client: must live under the mac/ folder, is made executable and started
