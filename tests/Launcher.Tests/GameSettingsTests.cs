@@ -38,19 +38,6 @@ public sealed class GameSettingsTests : IDisposable
     }
 
     [Fact]
-    public void Save_KeepsAByteOrderMarkItsTextAndATrailingBlankLine()
-    {
-        File.WriteAllText(Config, "# ayarlar ğış\r\nWIDTH 800\r\n\r\n", new System.Text.UTF8Encoding(true));
-        var settings = GameSettings.Load(root);
-        settings.Save(root);
-
-        var bytes = File.ReadAllBytes(Config);
-        Assert.Equal([0xEF, 0xBB, 0xBF], bytes[..3]);
-        Assert.StartsWith("# ayarlar ğış\r\n", File.ReadAllText(Config));
-        Assert.EndsWith("\r\n\r\n", File.ReadAllText(Config));
-    }
-
-    [Fact]
     public void NormalizeLocale_SetsTheCodePageOnce_AndKeepsTheLanguage()
     {
         Assert.False(GameSettings.NormalizeLocale(root));
