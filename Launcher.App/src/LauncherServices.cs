@@ -103,7 +103,7 @@ public sealed class LauncherServices : ILauncherServices {
 			.Select(Convert.FromBase64String).ToList();
 		client = new UpdateClient(http, mirrors, keys, Branding.Product);
 		updater = new Updater(client, Root, IsMac);
-		updateReports = new ReportQueue(Root, "updates", 20);
+		updateReports = new ReportQueue(Root, UpdateReports.QueueName, 20);
 		// Whatever a previous self-update left behind. Harmless the rest of the time.
 		if (ExePath is not null) SelfUpdater.CleanupOld(ExePath);
 	}
@@ -178,7 +178,7 @@ public sealed class LauncherServices : ILauncherServices {
 	public async Task SendUpdateReportsAsync(CancellationToken ct) {
 		if (string.IsNullOrEmpty(Branding.UpdateReportUrl)) return;
 		try {
-			await updateReports.SendAsync(http, Branding.UpdateReportUrl, 5, UpdateReports.PerRequest, ct);
+			await updateReports.SendAsync(http, Branding.UpdateReportUrl, UpdateReports.MaxPerSend, UpdateReports.PerRequest, ct);
 		} catch (Exception e) {
 			Trace.WriteLine("update report send failed: " + e.Message);
 		}

@@ -266,7 +266,7 @@ public static class Program {
 		var bytes = Encoding.UTF8.GetBytes(Path.GetFullPath(root).ToUpperInvariant());
 		// "Local\" scopes the mutex to the logon session; the first 16 hex characters are 64 bits
 		// of the SHA-256 hash.
-		return "Local\\norvitecmt2-launcher-" + Convert.ToHexStringLower(SHA256.HashData(bytes))[..16];
+		return "Local\\" + Branding.Product + "-launcher-" + Convert.ToHexStringLower(SHA256.HashData(bytes))[..16];
 	}
 
 	public static AppBuilder BuildAvaloniaApp() =>

@@ -21,7 +21,7 @@ public sealed class ErrorReportState
         // dropped; an evicted artifact that still exists is reported again.
         Sent.Remove(key);
         Sent.Add(key);
-        if (Sent.Count > 64) Sent.RemoveRange(0, Sent.Count - 64);
+        if (Sent.Count > ErrorReports.MaxRemembered) Sent.RemoveRange(0, Sent.Count - ErrorReports.MaxRemembered);
     }
 
     public static string PathIn(string root) => Path.Combine(root, ".launcher", "errors.json");
@@ -32,7 +32,7 @@ public sealed class ErrorReportState
         try { s = JsonSerializer.Deserialize(File.ReadAllBytes(PathIn(root)), CoreJson.Default.ErrorReportState) ?? new(); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { s = new(); }
         s.Sent ??= [];
-        s.Sent = s.Sent.Where(k => k is { Length: > 0 and <= 200 }).TakeLast(64).ToList();
+        s.Sent = s.Sent.Where(k => k is { Length: > 0 and <= 200 }).TakeLast(ErrorReports.MaxRemembered).ToList();
         // The new id is not written here; it changes on every Load until Save runs.
         if (!Guid.TryParse(s.InstallId, out _)) s.InstallId = Guid.NewGuid().ToString();
         return s;

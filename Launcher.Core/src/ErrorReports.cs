@@ -23,7 +23,7 @@ public static class ErrorReports
     /// <summary>Cap for the text field; bounds read time, memory and bandwidth on this client.</summary>
     public const int MaxText = 16 * 1024;
 
-    private const int MaxRemembered = 64;
+    internal const int MaxRemembered = 64;
     private const long MaxDumpBytes = 512L * 1024 * 1024;
 
     /// <summary>syserr.txt content up to the cap; the head of the file is kept.</summary>

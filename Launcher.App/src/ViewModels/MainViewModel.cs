@@ -26,7 +26,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>
     /// Client started when the saved state names none; off Mac an empty saved GameExe keeps it.
     /// </summary>
-    private string gameExe = "norvitecmt2.exe";
+    private string gameExe = Branding.DefaultGameExe;
     public ObservableCollection<NewsItemViewModel> News { get; } = new();
 
     private readonly ILauncherServices services;
@@ -111,13 +111,13 @@ public sealed partial class MainViewModel : ObservableObject
     public RelayCommand OpenSettingsCommand { get; }
     public RelayCommand OpenLinkCommand { get; }
 
-    public string LogoText => "NORVITEC";
-    public string LogoBadge => "MT2";
+    public string LogoText => Branding.LogoText;
+    public string LogoBadge => Branding.LogoBadge;
     public string SiteUrl => "https://norvitecmt2.example/";
     public string RegisterUrl => "https://norvitecmt2.example/kayit";
     public string NewsUrl => "https://norvitecmt2.example/haberler";
     public string SupportUrl => "https://norvitecmt2.example/destek";
-    public string DiscordUrl => "";
+    public string DiscordUrl => Branding.DiscordUrl;
     /// <summary>
     /// An empty Discord link hides that button.
     /// </summary>

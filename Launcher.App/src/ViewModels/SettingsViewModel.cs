@@ -90,7 +90,7 @@ public sealed class SettingsViewModel : ObservableObject
         // An explicit stored client path wins; otherwise the older 64-bit flag maps to the 64-bit
         // executable, else the empty entry is chosen.
         var chosenClient = !string.IsNullOrEmpty(state.ClientExe) ? state.ClientExe
-                         : state.Client64 ? "x64/Metin2Release_x64.exe" : "";
+                         : state.Client64 ? Branding.Client64Exe : "";
         Client = Clients.FirstOrDefault(c => c.Value == chosenClient) ?? Clients[0];
 
         LauncherLanguages = new[] { new Choice<string>("auto", l["Automatic"]),
@@ -183,7 +183,7 @@ public sealed class SettingsViewModel : ObservableObject
             {
                 st.ClientExe = Client.Value;
                 // Keeps the older 64-bit flag in step with the chosen path.
-                st.Client64 = Client.Value == "x64/Metin2Release_x64.exe";
+                st.Client64 = Client.Value == Branding.Client64Exe;
             }
             services.SaveState(st);
             close(true);
