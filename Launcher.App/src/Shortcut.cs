@@ -49,7 +49,7 @@ internal partial interface IShellLinkW
 
     void SetIconLocation(string pszIconPath, int iIcon);
     void SetRelativePath(string pszPathRel, uint dwReserved);
-    unsafe void Resolve(nint hwnd, uint fFlags);
+    void Resolve(nint hwnd, uint fFlags);
     void SetPath(string pszFile);
 }
 

@@ -55,9 +55,8 @@ public sealed class UpdateClient
         TimeSpan? manifestDeadline = null,
         TimeSpan? mirrorGrace = null)
     {
-        mirrorGrace ??= MirrorGrace;
         if (mirrors.Count <= 0) throw new ArgumentException("no update mirrors", nameof(mirrors));
-        this.mirrorGrace = mirrorGrace.Value; Mirrors = mirrors; this.http = http; this.publicKeys = publicKeys;
+        this.mirrorGrace = mirrorGrace ?? MirrorGrace; Mirrors = mirrors; this.http = http; this.publicKeys = publicKeys;
         this.product = product; this.idle = idleTimeout ?? HttpLimits.DefaultIdleTimeout; this.manifestDeadline = manifestDeadline ?? TimeSpan.FromSeconds(20);
     }
 
@@ -318,7 +317,7 @@ public sealed class UpdateClient
     /// Adapts Task-returning writes such as FlushAsync so both forms share one catch.
     /// </summary>
     private static Task WriteLocalAsync(Func<Task> write)
-        => WriteLocalAsync(new Func<ValueTask>(() => new ValueTask(write())));
+        => WriteLocalAsync(() => new ValueTask(write()));
 
     /// <summary>
     /// Ignores IO and access errors. File.Delete does not throw for a file that does not exist.
