@@ -150,7 +150,7 @@ public sealed class MirrorSummary
 public sealed class UpdateRecorder
 {
     /// <summary>
-    /// Guards the list, stopwatches and s; every public member takes it, so ToSummary never sees a
+    /// Guards the list, stopwatches and summary; every public member takes it, so ToSummary never sees a
     /// half-applied attempt.
     /// </summary>
     private readonly object gate = new();
@@ -163,7 +163,7 @@ public sealed class UpdateRecorder
     /// </summary>
     private readonly Stopwatch download = new();
     private readonly List<MirrorSummary> mirrors = new();
-    private readonly UpdateSummary s = new();
+    private readonly UpdateSummary summary = new();
 
     public const string ManifestPhase = "manifest"; // how quickly each host answered
     public const string FilesPhase = "files";       // which hosts the files came from
@@ -177,15 +177,15 @@ public sealed class UpdateRecorder
     /// <summary>
     /// Write-only setters; the values are read back only through ToSummary.
     /// </summary>
-    public bool Repair { set { lock (gate) s.Repair = value; } }
-    public bool Resumed { set { lock (gate) s.Resumed = value; } }
-    public long FromSerial { set { lock (gate) s.FromSerial = value; } }
-    public long TargetSerial { set { lock (gate) s.TargetSerial = value; } }
-    public long BytesPlanned { set { lock (gate) s.BytesPlanned = value; } }
+    public bool Repair { set { lock (gate) summary.Repair = value; } }
+    public bool Resumed { set { lock (gate) summary.Resumed = value; } }
+    public long FromSerial { set { lock (gate) summary.FromSerial = value; } }
+    public long TargetSerial { set { lock (gate) summary.TargetSerial = value; } }
+    public long BytesPlanned { set { lock (gate) summary.BytesPlanned = value; } }
 
     public void DownloadStarted() { lock (gate) download.Start(); }
     public void DownloadEnded() { lock (gate) download.Stop(); }
-    public void Finish(string outcome) { lock (gate) { s.Outcome = outcome; s.TotalMs = (long)total.Elapsed.TotalMilliseconds; } }
+    public void Finish(string outcome) { lock (gate) { summary.Outcome = outcome; summary.TotalMs = (long)total.Elapsed.TotalMilliseconds; } }
 
     /// <summary>
     /// Finds the entry by lowercased host and phase, creating it with a negative order raised to
@@ -236,7 +236,7 @@ public sealed class UpdateRecorder
             if (result == MirrorResults.Ok)
             {
                 m.Bytes += bytes;
-                s.BytesDownloaded += bytes;
+                summary.BytesDownloaded += bytes;
                 // Smaller files count toward bytes but not speed; the 1 ms floor keeps a sample
                 // from adding zero time, e.g. a 300 KiB file finishing in 0 ms adds 1 ms.
                 if (fileSize >= SpeedMinBytes) { m.SpeedBytes += bytes; m.SpeedMs += Math.Max(1, (long)elapsed.TotalMilliseconds); }
@@ -245,8 +245,8 @@ public sealed class UpdateRecorder
             m.Wasted += Math.Max(0, bytes);   // what was pulled before it failed
             // Only hash and short failures have run-wide counters; other failures appear only in
             // the host's Results.
-            if (result == MirrorResults.Hash) s.HashFailures++;
-            else if (result == MirrorResults.Short) s.ShortFailures++;
+            if (result == MirrorResults.Hash) summary.HashFailures++;
+            else if (result == MirrorResults.Short) summary.ShortFailures++;
         }
     }
 
@@ -257,8 +257,8 @@ public sealed class UpdateRecorder
     {
         lock (gate)
         {
-            s.FilesDownloaded++;
-            if (attempts > 1) s.FilesRetried++;
+            summary.FilesDownloaded++;
+            if (attempts > 1) summary.FilesRetried++;
         }
     }
 
@@ -273,13 +273,13 @@ public sealed class UpdateRecorder
         {
             return new UpdateSummary
             {
-                ReportId = s.ReportId,
-                FromSerial = s.FromSerial, TargetSerial = s.TargetSerial,
-                Outcome = s.Outcome == "" ? "error" : s.Outcome, Repair = s.Repair, Resumed = s.Resumed,
-                FilesDownloaded = s.FilesDownloaded, FilesRetried = s.FilesRetried,
-                HashFailures = s.HashFailures, ShortFailures = s.ShortFailures,
-                BytesPlanned = s.BytesPlanned, BytesDownloaded = s.BytesDownloaded,
-                DownloadMs = (long)download.Elapsed.TotalMilliseconds, TotalMs = s.TotalMs > 0 ? s.TotalMs : (long)total.Elapsed.TotalMilliseconds,
+                ReportId = summary.ReportId,
+                FromSerial = summary.FromSerial, TargetSerial = summary.TargetSerial,
+                Outcome = summary.Outcome == "" ? "error" : summary.Outcome, Repair = summary.Repair, Resumed = summary.Resumed,
+                FilesDownloaded = summary.FilesDownloaded, FilesRetried = summary.FilesRetried,
+                HashFailures = summary.HashFailures, ShortFailures = summary.ShortFailures,
+                BytesPlanned = summary.BytesPlanned, BytesDownloaded = summary.BytesDownloaded,
+                DownloadMs = (long)download.Elapsed.TotalMilliseconds, TotalMs = summary.TotalMs > 0 ? summary.TotalMs : (long)total.Elapsed.TotalMilliseconds,
                 // Manifest answers come first, file hosts fill the rest.
                 Mirrors = mirrors.OrderBy(m => m.Phase == ManifestPhase ? 0 : 1).ThenBy(m => m.Order).Take(MaxMirrors)
                     .Select(m => new MirrorSummary { Host = m.Host, Order = m.Order, Phase = m.Phase, Served = m.Served, Ms = m.Ms, Results = new(m.Results), Bytes = m.Bytes, Wasted = m.Wasted, SpeedBytes = m.SpeedBytes, SpeedMs = m.SpeedMs })

@@ -23,10 +23,10 @@ public sealed partial class MainViewModel
         // A saved ClientExe wins; else Client64 picks the 64-bit client path; else "" selects the
         // default.
         var chosen = !string.IsNullOrEmpty(s.ClientExe) ? s.ClientExe
-            : s.Client64 ? "x64/Metin2Release_x64.exe" : "";
+            : s.Client64 ? Branding.Client64Exe : "";
         // A client not on offer, missing from the install, or needing Direct3D 11 under Wine
         // falls back to the default client.
-        if (chosen == "" || !Branding.Clients.Any(c => c.Item1 == chosen) || !services.GameFileExists(chosen)
+        if (chosen == "" || !Branding.Clients.Any(c => c.File == chosen) || !services.GameFileExists(chosen)
             || (services.UnderWine && Branding.NeedsD3D11(chosen)))
             return gameExe;
         return chosen;
@@ -47,7 +47,7 @@ public sealed partial class MainViewModel
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            System.Diagnostics.Trace.WriteLine("last played not saved: " + ex.Message);
+            Trace.WriteLine("last played not saved: " + ex.Message);
         }
     }
 
